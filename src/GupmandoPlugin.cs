@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Logging;
 using RoR2;
-using RoR2.ContentManagement;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -9,7 +8,6 @@ using UnityEngine.AddressableAssets;
 using System.Reflection;
 using MonoMod.RuntimeDetour;
 using MonoMod.RuntimeDetour.HookGen;
-using RoR2.EntityLogic;
 
 namespace Gupmando
 {

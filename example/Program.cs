@@ -1,0 +1,4 @@
+var host = new Example.Host();
+host.LoadPlugin();
+host.StartGame();
+host.PrintSkins();
