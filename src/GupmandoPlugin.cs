@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using System.Reflection;
-using MonoMod.RuntimeDetour;
 using MonoMod.RuntimeDetour.HookGen;
 
 namespace Gupmando
