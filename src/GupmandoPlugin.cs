@@ -24,9 +24,9 @@ namespace Gupmando
 
             // The bundle must be loaded before ReplaceShaders and before BodyCatalogInit runs,
             // since both read assets from it.
-            using (var assetStream = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Gupmando.jaltazogupmando"))
+            using (var assetStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Gupmando.jaltazogupmando"))
             {
-                GupmandoPlugin.assetBundle = AssetBundle.LoadFromStream(assetStream);
+                assetBundle = AssetBundle.LoadFromStream(assetStream);
             }
             // Skins can only be attached once body prefabs are in the catalog; registering here
             // defers the work until then, or runs it at once if already available.
